@@ -55,9 +55,9 @@ public class GuiData {
         }
     }
 
-    public IEnumerable<(Func<IEnumerable<Image<Rgb24>>, string, System.Threading.CancellationToken, Task>, string, TimelapseExtension, FileFilter[])> Export =>
+    public IEnumerable<(Func<IEnumerable<Image<Rgb24>>, string, System.Threading.CancellationToken, Task>, string text, TimelapseExtension, FileFilter[])> Export =>
         this.Instance?._export;
-    public IEnumerable<(Func<Dialog>, string, TimelapseExtension)> ExtensionSettings =>
+    public IEnumerable<(Func<Dialog> func, string name, TimelapseExtension ext1)> ExtensionSettings =>
         this.Instance?._extSettings;
 
     public Api? Instance { get; set; }
@@ -75,7 +75,7 @@ public class GuiData {
         }
     }
 
-    public IEnumerable<(Func<Window, string, Task>, string, TimelapseExtension)> Share => this.Instance?._share;
+    public IEnumerable<(Func<Window, string, Task> show, string text, TimelapseExtension)> Share => this.Instance?._share;
 
     public int CurrentFSIndex { get; set; } = 0;
 }
@@ -231,7 +231,7 @@ public class Api {
     /// </summary>
     public async Task RecordFrame(Image<Rgb24> img) {
         if (this.Project != null && this.Recording) {
-            var interval = this.RealTime ? TimeSpan.FromSeconds(1) : this.Project.Interval;
+            var interval = this.RealTime ? TimeSpan.FromSeconds(1) : (TimeSpan)this.Project.Interval;
             var dt = DateTime.Now;
             if (this.Project.LastFrameTaken + interval / 10 <=
                 dt)
@@ -404,7 +404,7 @@ class ExportForm : Form, IEnumerator<Image<Rgb24>>, IEnumerable<Image<Rgb24>> {
             return new Image<Rgb24>(1280, 720);
         using (var f = _proj.ProjectLocation.Open($"Sections/{_proj.SectionName}/{this.i}.png", FileMode.Open,
             FileAccess.Read, FileShare.Read)) {
-            return Image.Load<Rgb24>(f);
+            return SixLabors.ImageSharp.Image.Load<Rgb24>(f);
         }
     }
 
