@@ -55,6 +55,8 @@ public class MainForm : Form
         this.Gui.CurrentFSIndex = 0;
         this.Gui.Set().Wait();
         d = new PictureBox();
+        this.Content = d;
+        this.SizeChanged += MainForm_SizeChanged;
     }
     /// <summary>
     /// Events are hooked up here rather than in the constructor, so toggles and frames reach the
