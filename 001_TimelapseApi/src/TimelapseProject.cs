@@ -139,14 +139,14 @@ namespace TimelapseApi
             EstimatedProjectLength = estProjLen;
         }
         /// <summary>
-        /// In fixed mode GetTimeSpan returns EstimatedVideoLength, which this constructor sets to
-        /// one second; the given interval is stored in EstimatedProjectLength.
+        /// In fixed mode GetTimeSpan returns EstimatedVideoLength, so the given interval is stored
+        /// there; EstimatedProjectLength is set to one second.
         /// </summary>
         public TimelapseInterval(TimeSpan interval)
         {
             UseEstimated = false;
-            EstimatedVideoLength = TimeSpan.FromSeconds(1);
-            EstimatedProjectLength = interval;
+            EstimatedVideoLength = interval;
+            EstimatedProjectLength = TimeSpan.FromSeconds(1);
         }
 
         public bool UseEstimated { get; set; }
@@ -177,8 +177,8 @@ namespace TimelapseApi
         }
 
         /// <summary>
-        /// Tuple order is (project, video), matching the two-TimeSpan constructor, so a round trip
-        /// keeps both values.
+        /// Tuple order is (project, video); the conversion back hands them to the two-TimeSpan
+        /// constructor as (video, project), so a round trip keeps both values.
         /// </summary>
         public static implicit operator (TimeSpan, TimeSpan)(TimelapseInterval span)
         {
@@ -190,7 +190,7 @@ namespace TimelapseApi
         }
         public static implicit operator TimelapseInterval((TimeSpan, TimeSpan) span)
         {
-            return new TimelapseInterval(span.Item1, span.Item2);
+            return new TimelapseInterval(span.Item2, span.Item1);
         }
     }
 }

@@ -54,7 +54,8 @@ namespace TimelapseApi
             };
             // Frames come in at fps_src and go out at fps_dest, e.g. 10 in and 30 out shows each
             // image for three output frames. Invariant culture keeps "10.0" from becoming "10,0".
-            foreach (var arg in new[] { "-f", "image2pipe", "-framerate", fps_src.ToString(CultureInfo.InvariantCulture), "-i", "-", "-c:v", "libx264", "-vf", "format=yuv420p", "-r", fps_dest.ToString(CultureInfo.InvariantCulture), "-movflags", "+faststart", output })
+            // -y replaces an existing file, since ffmpeg cannot ask while stdin carries the frames.
+            foreach (var arg in new[] { "-y", "-f", "image2pipe", "-framerate", fps_src.ToString(CultureInfo.InvariantCulture), "-i", "-", "-c:v", "libx264", "-vf", "format=yuv420p", "-r", fps_dest.ToString(CultureInfo.InvariantCulture), "-movflags", "+faststart", output })
             {
                 startInfo.ArgumentList.Add(arg);
             }
