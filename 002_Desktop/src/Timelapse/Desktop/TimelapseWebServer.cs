@@ -50,10 +50,19 @@ namespace Timelapse.Desktop
                 {
                     return;
                 }
+                using var ms = new MemoryStream();
                 try
                 {
-                    using var ms = new MemoryStream();
+                    // The window disposes each frame once it has shown it, so a frame can be gone.
                     e.Image.SaveAsJpeg(ms);
+                }
+                catch (ObjectDisposedException)
+                {
+                    busy = 0;
+                    return;
+                }
+                try
+                {
                     await ctx.NetworkStream.WriteAsync(Encoding.ASCII.GetBytes(
                         $"--frame\r\nContent-Type: image/jpeg\r\nContent-Length: {ms.Length}\r\n\r\n"));
                     await ctx.NetworkStream.WriteAsync(ms.ToArray());
