@@ -423,6 +423,15 @@ class ExportForm : Form, IEnumerator<Image<Rgb24>>, IEnumerable<Image<Rgb24>> {
 
     public void Reset() => i = -1;
 
+    /// <summary>
+    /// An exporter's foreach disposes the form as its enumerator before Export's using does, and a
+    /// second dispose throws, so only the first is passed on.
+    /// </summary>
+    protected override void Dispose(bool disposing) {
+        if (!IsDisposed)
+            base.Dispose(disposing);
+    }
+
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
