@@ -84,14 +84,15 @@ namespace TimelapseApi
             var opens = FileSystem.ShowOpenDialog(parent, filters, multi, newStartDir);
             List<string> names = new List<string>();
             // The dialog may let the user browse anywhere; only names starting with
-            // CurrentDirectory are kept, and each rejected one shows its own error box.
+            // CurrentDirectory are kept, as paths below it like every path of this file system,
+            // and each rejected one shows its own error box.
             foreach(var name in opens)
             {
                 // This is a plain ordinal prefix test, so a sibling folder whose name begins with
                 // the same text also passes.
                 if (name.StartsWith(CurrentDirectory))
                 {
-                    names.Add(name);
+                    names.Add(name.Substring(CurrentDirectory.Length));
                 }
                 else
                 {
@@ -114,13 +115,13 @@ namespace TimelapseApi
             }
             string name = FileSystem.ShowSaveDialog(parent, filters, newStartDir);
             // An empty or cancelled result passes through unchanged; only a non-empty name outside
-            // the folder becomes null.
+            // the folder becomes null, and one inside it becomes a path below it.
             if (!string.IsNullOrWhiteSpace(name)&&!name.StartsWith(CurrentDirectory))
             {
                 Eto.Forms.MessageBox.Show($"You can't save file \"{name}\" because it exists outside of \"{CurrentDirectory}\"", Eto.Forms.MessageBoxButtons.OK, Eto.Forms.MessageBoxType.Error);
                 return null;
             }
-            return name;
+            return string.IsNullOrWhiteSpace(name) ? name : name.Substring(CurrentDirectory.Length);
         }
 
         public override string ShowDirectoryDialog(Eto.Forms.Window parent, string startDir = "")
@@ -142,7 +143,7 @@ namespace TimelapseApi
                 Eto.Forms.MessageBox.Show($"You can't open directory \"{name}\" because it exists outside of \"{CurrentDirectory}\"", Eto.Forms.MessageBoxButtons.OK, Eto.Forms.MessageBoxType.Error);
                 return null;
             }
-            return name;
+            return string.IsNullOrWhiteSpace(name) ? name : name.Substring(CurrentDirectory.Length);
         }
 
         protected override IEnumerable<string> GetFilesImpl(string path, string filter = "*")
