@@ -67,7 +67,7 @@ namespace Timelapse.Tests
         }
 
         [Fact]
-        public void ThePickerListsFoldersAndFilteredFilesAndCreatesNamedFoldersOnly()
+        public void ThePickerListsFoldersAndFilteredFilesCreatesNamedFoldersOnlyAndPicksFolders()
         {
             var folder = Directory.CreateTempSubdirectory("picker").FullName;
             File.WriteAllText(Path.Combine(folder, "a.tlnp"), "{}");
@@ -96,6 +96,18 @@ namespace Timelapse.Tests
             Assert.Equal(new[] { "Timelapse Project" }, filters);
             Assert.Equal(new[] { "Please type Filename" }, messages);
             Assert.Equal(new[] { "New", "Shots" }, Directory.GetDirectories(folder).Select(Path.GetFileName).Order());
+
+            Ui.Answer(o =>
+            {
+                var picker = (Dialog)o;
+                GoTo(picker, folder);
+                listed = Ui.Find<GridView>(picker).DataStore.Cast<object>().Select(f => (string)f.GetType().GetProperty("Name").GetValue(f)).ToList();
+                FileName(picker).Text = "Shots";
+                Ui.Button(picker, "Open").PerformClick();
+                return DialogResult.Ok;
+            });
+            Assert.Equal(Path.Combine(folder, "Shots"), Ui.Do(() => Form.Gui.CurrentFileSystem.ShowDirectoryDialog(Form)));
+            Assert.Equal(new[] { "New", "Shots" }, listed.Order());
         }
     }
 }
