@@ -1,7 +1,4 @@
 using Eto.Forms;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
-using TimelapseApi;
 using Xunit;
 using StandIn = Eto.GtkSharp.Platform;
 
@@ -113,7 +110,5 @@ namespace Timelapse.Tests
             Until(() => form.Instance.Project != null && File.Exists(tlnp));
             return tlnp;
         }
-
-        public static Image<Rgb24> Picture(byte r, byte g, byte b) => new Image<Rgb24>(8, 6, new Rgb24(r, g, b));
     }
 }
