@@ -29,16 +29,10 @@ namespace Timelapse.Tests
 
         static bool Has(MainForm form) => Ui.Do(() => form.Gui.FileSystems.Any(f => f.Item2 == "Sample Folder"));
 
-        static void Settings(MainForm form, Func<Dialog, DialogResult> answer)
-        {
-            Ui.Answer(o => answer((Dialog)o));
-            Ui.Do(() => Ui.Menu(form, "&Options", "Extension Settings", "Timelapse", "Settings").PerformClick());
-        }
-
         /// <summary>
         /// Settings > Frame Handler Settings, changed by change, then OK and Save.
         /// </summary>
-        static void FrameHandlerSettings(MainForm form, Action<Dialog> change) => Settings(form, dialog =>
+        static void FrameHandlerSettings(MainForm form, Action<Dialog> change) => Ui.Settings(form, dialog =>
         {
             Ui.Answer(o =>
             {
@@ -58,7 +52,7 @@ namespace Timelapse.Tests
                 Dispose();
                 var form = Ui.Start(config: $"{{\"addExtensionOnInstall\":{atOnce.ToString().ToLower()}}}");
                 Assert.False(Has(form));
-                Settings(form, dialog =>
+                Ui.Settings(form, dialog =>
                 {
                     Ui.Answer(o => o is OpenFileDialog open ? Ui.Do(() => { open.FileName = Package; return DialogResult.Ok; }) : DialogResult.Cancel);
                     Ui.Button(dialog, "Install Extension").PerformClick();

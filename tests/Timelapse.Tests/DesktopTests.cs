@@ -99,9 +99,8 @@ namespace Timelapse.Tests
         {
             var port = FreePort();
             var form = Ui.Start();
-            Ui.Answer(o =>
+            Ui.Settings(form, dialog =>
             {
-                var dialog = (Dialog)o;
                 Ui.Find<NumericStepper>(dialog, s => s.MinValue == 120).Value = 320;
                 Ui.Find<NumericStepper>(dialog, s => s.MinValue == 90).Value = 200;
                 Ui.Find<NumericStepper>(dialog, s => s.MinValue == 0).Value = port;
@@ -111,7 +110,6 @@ namespace Timelapse.Tests
                 Ui.Button(dialog, "Save").PerformClick();
                 return DialogResult.Ok;
             });
-            Ui.Do(() => Ui.Menu(form, "&Options", "Extension Settings", "Timelapse", "Settings").PerformClick());
             var config = Path.Combine(Ui.Data, "config.json");
             Ui.Until(() => JObject.Parse(File.ReadAllText(config))["blankCameraWidth"].Value<int>() == 320);
 
@@ -133,12 +131,11 @@ namespace Timelapse.Tests
             try
             {
                 var form = Ui.Start();
-                Ui.Answer(o =>
+                Ui.Settings(form, dialog =>
                 {
-                    Ui.Button((Dialog)o, "Configuration folder").PerformClick();
+                    Ui.Button(dialog, "Configuration folder").PerformClick();
                     return DialogResult.Cancel;
                 });
-                Ui.Do(() => Ui.Menu(form, "&Options", "Extension Settings", "Timelapse", "Settings").PerformClick());
                 Ui.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == Ui.Data);
             }
             finally

@@ -91,6 +91,15 @@ namespace Timelapse.Tests
         }
 
         /// <summary>
+        /// Options > Extension Settings > Timelapse > Settings, its dialog handed to answer.
+        /// </summary>
+        public static void Settings(MainForm form, Func<Dialog, DialogResult> answer)
+        {
+            Answer(o => answer((Dialog)o));
+            Do(() => Menu(form, "&Options", "Extension Settings", "Timelapse", "Settings").PerformClick());
+        }
+
+        /// <summary>
         /// A new project through the toolbar's New, its save dialog and its settings answered.
         /// </summary>
         public static string NewProject(MainForm form, Action<Dialog>? settings = null)
