@@ -598,7 +598,7 @@ public class ExtensionLoader {
                 var dirname = Path.GetFileName(f);
                 var asm = Assembly.LoadFrom(Path.Combine(f, dirname + ".dll"));
                 foreach (var type in asm.GetExportedTypes()) {
-                    if (type.IsAssignableTo(typeof(TimelapseExtension))) {
+                    if (type.IsAssignableTo(typeof(TimelapseExtension)) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null) {
                         if (Activator.CreateInstance(type) is TimelapseExtension createInstance) {
                             if (_data != null && _data.Instance != null) {
                                 var instance = _data.Instance;
@@ -654,7 +654,7 @@ public class ExtensionLoader {
             if (File.Exists(currentPath)) {
                 var asm = Assembly.LoadFrom(currentPath);
                 foreach (var type in asm.GetExportedTypes()) {
-                    if (type.IsAssignableTo(typeof(TimelapseExtension))) {
+                    if (type.IsAssignableTo(typeof(TimelapseExtension)) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null) {
                         if (Activator.CreateInstance(type) is TimelapseExtension createInstance) {
                             createInstance.FileName = dirname;
                             yield return createInstance;

@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Reflection;
+using System.Reflection.Emit;
 using Eto.Forms;
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;
@@ -62,6 +64,31 @@ namespace Timelapse.Tests
                 Ui.Until(() => Has(form) == atOnce);
             }
             Assert.True(Has(Ui.Start()));
+        }
+
+        [Fact]
+        public void AnAbstractAddOnTypeIsSkippedOnInstallAndAtTheNextStart()
+        {
+            Ui.Start();
+            var builder = new PersistedAssemblyBuilder(new AssemblyName("Abstract"), typeof(object).Assembly);
+            builder.DefineDynamicModule("Abstract").DefineType("Abstract.Base", TypeAttributes.Public | TypeAttributes.Abstract, typeof(TimelapseExtension)).CreateType();
+            var package = Path.Combine(Directory.CreateTempSubdirectory("package").FullName, "abstract.tle");
+            using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
+            {
+                using (var info = new StreamWriter(zip.CreateEntry("extension_info.json").Open()))
+                    info.Write("{\"name\":\"Abstract\"}");
+                using (var dll = zip.CreateEntry("extension/extension.dll").Open())
+                    builder.Save(dll);
+            }
+            try
+            {
+                ExtensionLoader.InstallExtension(package, true).Wait();
+                Assert.True(Has(Ui.Start()));
+            }
+            finally
+            {
+                Directory.Delete(Path.Combine(Ui.Data, "ExtensionBinaries", "Abstract"), true);
+            }
         }
 
         [Fact]
