@@ -70,6 +70,7 @@ namespace TimelapseApi {
                 // The new folder is created under the current folder, named by the text in the
                 // filename box.
                 fs.CreateDirectory(TimelapseFileSystem.CombinePath(Directory, filename.Text));
+                ListDirectory();
             };
 
             extPick = new Eto.Forms.DropDown();
@@ -261,10 +262,16 @@ namespace TimelapseApi {
 
         /// <summary>
         /// Folders are always listed, whatever the filter. Files are kept only if their extension
-        /// is in the selected filter, or if no filter applies.
+        /// is in the selected filter, or if no filter applies. A folder that does not exist is
+        /// reported and the listing is left as it was.
         /// </summary>
         private void ListDirectory()
         {
+            if (!FileSystem.DirectoryExists(Directory))
+            {
+                Eto.Forms.MessageBox.Show($"The folder \"{Directory}\" does not exist", Eto.Forms.MessageBoxType.Error);
+                return;
+            }
             Files.Clear();
             foreach (var directory in FileSystem.GetDirectories(Directory, "*"))
             {

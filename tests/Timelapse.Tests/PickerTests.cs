@@ -83,6 +83,7 @@ namespace Timelapse.Tests
                     return DialogResult.Ok;
                 }
                 var picker = (Dialog)o;
+                GoTo(picker, Path.Combine(folder, "Missing"));
                 GoTo(picker, folder);
                 listed = Ui.Find<GridView>(picker).DataStore.Cast<object>().Select(f => (string)f.GetType().GetProperty("Name").GetValue(f)).ToList();
                 filters = Ui.Find<DropDown>(picker).Items.Select(i => i.Text).ToList();
@@ -94,7 +95,7 @@ namespace Timelapse.Tests
             Ui.Click(Form, "Open");
             Assert.Equal(new[] { "Shots", "a.tlnp" }, listed);
             Assert.Equal(new[] { "Timelapse Project" }, filters);
-            Assert.Equal(new[] { "Please type Filename" }, messages);
+            Assert.Equal(new[] { $"The folder \"{folder}/Missing\" does not exist", "Please type Filename" }, messages);
             Assert.Equal(new[] { "New", "Shots" }, Directory.GetDirectories(folder).Select(Path.GetFileName).Order());
 
             Ui.Answer(o =>
