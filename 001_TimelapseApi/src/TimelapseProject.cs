@@ -157,9 +157,9 @@ namespace TimelapseApi
             if(UseEstimated)
             {
                 // Estimated mode gives project length divided by video length, e.g. 3600 s over 60
-                // s gives a 60 s interval. A zero project length falls back to
+                // s gives a 60 s interval. A zero video length falls back to
                 // EstimatedVideoLength.
-                if(EstimatedProjectLength.TotalSeconds != 0)
+                if(EstimatedVideoLength.TotalSeconds != 0)
                 {
                     return TimeSpan.FromSeconds(EstimatedProjectLength.TotalSeconds/EstimatedVideoLength.TotalSeconds);
                 }

@@ -61,7 +61,7 @@ namespace Timelapse.Tests
         public void AnEstimatedIntervalIsTheProjectLengthOverTheVideoLength()
         {
             Assert.Equal(TimeSpan.FromSeconds(60), new TimelapseInterval(TimeSpan.FromMinutes(1), TimeSpan.FromHours(1)).GetTimeSpan());
-            Assert.Equal(TimeSpan.FromMinutes(1), new TimelapseInterval(TimeSpan.FromMinutes(1), TimeSpan.Zero).GetTimeSpan());
+            Assert.Equal(TimeSpan.Zero, new TimelapseInterval(TimeSpan.Zero, TimeSpan.FromHours(1)).GetTimeSpan());
         }
     }
 }
