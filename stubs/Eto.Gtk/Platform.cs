@@ -1,7 +1,8 @@
 // Stand-in for Eto's GTK platform (assembly Eto.Gtk, type Eto.GtkSharp.Platform), which no
-// registry here serves. It draws nothing: every handler keeps the values set on it, raises the
-// widget's On<Name>Changed as a person's change would, runs the application's posted work on the
-// thread that calls Run, and hands each modal dialog, file dialog and message box to Answer.
+// registry here serves. It draws nothing: every handler keeps the values set on it (a stepper's
+// within its range), raises the widget's On<Name>Changed as a person's change would, runs the
+// application's posted work on the thread that calls Run, and hands each modal dialog, file dialog
+// and message box to Answer.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -62,6 +63,11 @@ namespace Eto.GtkSharp
             if (name.StartsWith("set_") && args.Length == 1)
             {
                 var key = name.Substring(4);
+                if (key == "Value" && args[0] is double number && this.values.GetValueOrDefault("MaxValue") is double max)
+                {
+                    // A spin button keeps its value within its range, as a typed one is.
+                    args[0] = Math.Clamp(number, this.values.GetValueOrDefault("MinValue") as double? ?? double.MinValue, max);
+                }
                 var old = this.Get(key, method.GetParameters()[0].ParameterType);
                 this.values[key] = args[0];
                 if (!Equals(old, args[0]))

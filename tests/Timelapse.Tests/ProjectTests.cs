@@ -42,6 +42,7 @@ namespace Timelapse.Tests
                 var dialog = (Dialog)o;
                 var interval = Ui.Find<TimeSpanControl>(dialog, c => c.Parent is TabPage { Text: "Interval" });
                 shown = interval.Value;
+                Ui.Find<NumericStepper>(interval).Value = 20_000_000;
                 Ui.Find<ComboBox>(dialog).Text = "Noon";
                 Ui.Find<TabControl>(dialog).SelectedIndex = 1;
                 interval.Value = TimeSpan.FromSeconds(60);

@@ -21,9 +21,10 @@ namespace Timelapse.Desktop
             {
                 new NumericStepper()
                 {
-                    // Days are cast to int when read, so the full int range is accepted.
+                    // Days stop one below TimeSpan's largest day count, so any hours, minutes and
+                    // seconds added to them still fit in the TimeSpan that Value reads.
                     MinValue = 0,
-                    MaxValue = int.MaxValue,
+                    MaxValue = TimeSpan.MaxValue.Days - 1,
                 },
                 new NumericStepper()
                 {
