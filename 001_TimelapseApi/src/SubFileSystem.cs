@@ -88,9 +88,7 @@ namespace TimelapseApi
             // and each rejected one shows its own error box.
             foreach(var name in opens)
             {
-                // This is a plain ordinal prefix test, so a sibling folder whose name begins with
-                // the same text also passes.
-                if (name.StartsWith(CurrentDirectory))
+                if (IsInside(name))
                 {
                     names.Add(name.Substring(CurrentDirectory.Length));
                 }
@@ -116,7 +114,7 @@ namespace TimelapseApi
             string name = FileSystem.ShowSaveDialog(parent, filters, newStartDir);
             // An empty or cancelled result passes through unchanged; only a non-empty name outside
             // the folder becomes null, and one inside it becomes a path below it.
-            if (!string.IsNullOrWhiteSpace(name)&&!name.StartsWith(CurrentDirectory))
+            if (!string.IsNullOrWhiteSpace(name)&&!IsInside(name))
             {
                 Eto.Forms.MessageBox.Show($"You can't save file \"{name}\" because it exists outside of \"{CurrentDirectory}\"", Eto.Forms.MessageBoxButtons.OK, Eto.Forms.MessageBoxType.Error);
                 return null;
@@ -138,12 +136,23 @@ namespace TimelapseApi
             string name = FileSystem.ShowDirectoryDialog(parent, newStartDir);
             // Same rule as the save dialog: blank passes through, outside paths give an error box
             // and null.
-            if(!string.IsNullOrWhiteSpace(name)&&!name.StartsWith(CurrentDirectory))
+            if(!string.IsNullOrWhiteSpace(name)&&!IsInside(name))
             {
                 Eto.Forms.MessageBox.Show($"You can't open directory \"{name}\" because it exists outside of \"{CurrentDirectory}\"", Eto.Forms.MessageBoxButtons.OK, Eto.Forms.MessageBoxType.Error);
                 return null;
             }
             return string.IsNullOrWhiteSpace(name) ? name : name.Substring(CurrentDirectory.Length);
+        }
+
+        /// <summary>
+        /// A name is inside when, with "." and ".." resolved, it is CurrentDirectory or starts with
+        /// CurrentDirectory and a separator, so a sibling folder whose name begins with the same
+        /// text is outside.
+        /// </summary>
+        bool IsInside(string name)
+        {
+            var full = Path.GetFullPath(name).Replace(Path.DirectorySeparatorChar, '/');
+            return full == CurrentDirectory || full.StartsWith(CurrentDirectory.TrimEnd('/') + "/");
         }
 
         protected override IEnumerable<string> GetFilesImpl(string path, string filter = "*")

@@ -52,9 +52,13 @@ namespace Timelapse.Tests
                 return DialogResult.Ok;
             });
             Assert.Equal("/c/p.tlnp", Ui.Do(() => sub.ShowSaveDialog(null, new FileFilter[0])));
-            chosen = Path.Combine(root, "p.tlnp");
-            Assert.Null(Ui.Do(() => sub.ShowSaveDialog(null, new FileFilter[0])));
-            Assert.Equal(new[] { $"You can't save file \"{chosen}\" because it exists outside of \"{root}/a/b\"" }, messages);
+            var outside = new[] { Path.Combine(root, "p.tlnp"), Path.Combine(root, "a", "bc", "p.tlnp") };
+            foreach (var name in outside)
+            {
+                chosen = name;
+                Assert.Null(Ui.Do(() => sub.ShowSaveDialog(null, new FileFilter[0])));
+            }
+            Assert.Equal(outside.Select(o => $"You can't save file \"{o}\" because it exists outside of \"{root}/a/b\""), messages);
         }
 
         [Fact]
