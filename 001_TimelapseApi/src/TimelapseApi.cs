@@ -333,6 +333,7 @@ public class Api {
                 using (var vfc = new VideoFileCreator(fname, 10, 30, true)) {
                     foreach (var i in images) {
                         await vfc.AddAsync(i);
+                        i.Dispose();
                         if (token.IsCancellationRequested) {
                             break;
                         }
@@ -359,8 +360,8 @@ class ExportForm : Form, IEnumerator<Image<Rgb24>>, IEnumerable<Image<Rgb24>> {
         get => this._i;
         set {
             // _i starts at -1, so the bar shows value + 1. After the first MoveNext it shows 1 of
-            // FrameCount.
-            bar.Value = value + 1;
+            // FrameCount, and the last MoveNext, which passes the end, leaves it at FrameCount.
+            bar.Value = Math.Min(value + 1, count);
             bar.Invalidate();
             this._i = value;
         }
