@@ -338,20 +338,22 @@ public class MainForm : Form
         {
             cam = await camera.ShowModalAsync(this);
         }
-        // The web server listens on its own thread whether or not a camera is chosen.
+        // The web server listens on its own thread whether or not a camera is chosen; it is a
+        // background thread, so it ends with the program.
         svr = new TimelapseWebServer(this);
         Thread thread = new Thread(() =>
         {
             svr.Listen();
         });
+        thread.IsBackground = true;
         thread.Start();
         // HasCamera tells the Api whether frames are real or blank before any frame is sent.
         Instance.HasCamera = cam is not null;
         if (cam is null)
         {
             // Without a camera, a black frame of the model's blank size is produced roughly every
-            // 50 ms, forever, so the rest of the pipeline still receives frames. The thread is
-            // never stopped.
+            // 50 ms, so the rest of the pipeline still receives frames. The thread is never
+            // stopped; as a background thread it ends with the program.
             Thread th = new Thread(async () =>
             {
                 while (true)
@@ -364,6 +366,7 @@ public class MainForm : Form
                     Thread.Sleep(50);
                 }
             });
+            th.IsBackground = true;
             th.Start();
         }
         else
@@ -377,6 +380,15 @@ public class MainForm : Form
                 captureDevice.Start();
             }
         }
+    }
+    /// <summary>
+    /// The camera is stopped and released when the window closes, so the device is not held.
+    /// </summary>
+    protected override void OnClosed(EventArgs e)
+    {
+        base.OnClosed(e);
+        captureDevice?.Stop();
+        captureDevice?.Dispose();
     }
     private async void OnPixelBufferArrived(PixelBufferScope bufferScope)
     {

@@ -211,7 +211,20 @@ namespace Eto.GtkSharp
         readonly BlockingCollection<(SendOrPostCallback, object?)> queue = new BlockingCollection<(SendOrPostCallback, object?)>();
         int thread = Environment.CurrentManagedThreadId;
 
-        public override void Post(SendOrPostCallback d, object? state) => this.queue.Add((d, state));
+        /// <summary>
+        /// Work posted once Stop has ended the loop is dropped, as a main loop that has ended
+        /// runs nothing more.
+        /// </summary>
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            try
+            {
+                this.queue.Add((d, state));
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
 
         public override void Send(SendOrPostCallback d, object? state)
         {

@@ -58,11 +58,12 @@ namespace FlashCap
         public override string ToString() => $"{this.Description}, {this.FramesPerSecond} fps";
     }
 
-    public class CaptureDevice
+    public class CaptureDevice : IDisposable
     {
         readonly string folder;
         readonly VideoCharacteristics characteristics;
         readonly PixelBufferArrivedDelegate pixelBufferArrived;
+        volatile bool running;
 
         internal CaptureDevice(string folder, VideoCharacteristics characteristics, PixelBufferArrivedDelegate pixelBufferArrived)
         {
@@ -73,10 +74,11 @@ namespace FlashCap
 
         public void Start()
         {
+            this.running = true;
             var thread = new Thread(() =>
             {
                 var files = Directory.GetFiles(this.folder).OrderBy(f => f, StringComparer.Ordinal).ToArray();
-                for (var i = 0; files.Length > 0; i = (i + 1) % files.Length)
+                for (var i = 0; this.running && files.Length > 0; i = (i + 1) % files.Length)
                 {
                     this.pixelBufferArrived(new PixelBufferScope(new PixelBuffer(File.ReadAllBytes(files[i]))));
                     Thread.Sleep(1000 / this.characteristics.FramesPerSecond);
@@ -84,6 +86,13 @@ namespace FlashCap
             }) { IsBackground = true };
             thread.Start();
         }
+
+        /// <summary>
+        /// No frame is handed on after Stop; Start hands them again.
+        /// </summary>
+        public void Stop() => this.running = false;
+
+        public void Dispose() => this.Stop();
     }
 
     public class PixelBuffer
