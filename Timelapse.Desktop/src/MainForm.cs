@@ -219,9 +219,9 @@ public class MainForm : Form
         {
             foreach (var item in Gui.ExtensionSettings)
             {
-                if (!dict.ContainsKey(item.ext1))
+                if (!dict.ContainsKey(item.extension))
                 {
-                    dict.Add(item.ext1, new List<ButtonMenuItem>());
+                    dict.Add(item.extension, new List<ButtonMenuItem>());
                 }
                 var mi = new ButtonMenuItem() { Text = item.name };
                 mi.Click += async (sender, e) =>
@@ -238,7 +238,7 @@ public class MainForm : Form
 
                     }
                 };
-                dict[item.ext1].Add(mi);
+                dict[item.extension].Add(mi);
             }
             foreach (var item in dict)
             {

@@ -82,9 +82,9 @@ namespace TimelapseApi
         /// </summary>
         internal class FrameHandlerSettingsCollection
         {
-            public FrameHandlerSettingsCollection(List<FrameHandlerSettings> img)
+            public FrameHandlerSettingsCollection(List<FrameHandlerSettings> items)
             {
-                Items = img;
+                Items = items;
             }
             public CheckBox OverlayEnabled { get; set; }
             public CheckBox BlockEnabled { get; set; }

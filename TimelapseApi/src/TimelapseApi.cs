@@ -57,7 +57,7 @@ public class GuiData {
 
     public IEnumerable<(Func<IEnumerable<Image<Rgb24>>, string, System.Threading.CancellationToken, Task>, string text, TimelapseExtension, FileFilter[])> Export =>
         this.Instance?._export;
-    public IEnumerable<(Func<Dialog> func, string name, TimelapseExtension ext1)> ExtensionSettings =>
+    public IEnumerable<(Func<Dialog> func, string name, TimelapseExtension extension)> ExtensionSettings =>
         this.Instance?._extSettings;
 
     public Api? Instance { get; set; }
@@ -356,19 +356,20 @@ class ExportForm : Form, IEnumerator<Image<Rgb24>>, IEnumerable<Image<Rgb24>> {
     Button cancel;
     System.Threading.CancellationTokenSource src;
 
-    private int i {
-        get => this._i;
+    private int FrameIndex {
+        get => this._frameIndex;
         set {
-            // _i starts at -1, so the bar shows value + 1. After the first MoveNext it shows 1 of
-            // FrameCount, and the last MoveNext, which passes the end, leaves it at FrameCount.
+            // FrameIndex starts at -1, so the bar shows value + 1. After the first MoveNext it
+            // shows 1 of FrameCount, and the last MoveNext, which passes the end, leaves it at
+            // FrameCount.
             bar.Value = Math.Min(value + 1, count);
             bar.Invalidate();
-            this._i = value;
+            this._frameIndex = value;
         }
     }
 
     
-    private int _i = -1;
+    private int _frameIndex = -1;
 
     TimelapseProject _proj;
     public ExportForm(TimelapseProject proj, System.Threading.CancellationTokenSource token) {
@@ -397,13 +398,13 @@ class ExportForm : Form, IEnumerator<Image<Rgb24>>, IEnumerable<Image<Rgb24>> {
     }
 
     /// <summary>
-    /// A project without a storage location yields blank 1280x720 frames. Otherwise, frame i is
-    /// read from Sections/{SectionName}/{i}.png.
+    /// A project without a storage location yields blank 1280x720 frames. Otherwise, frame
+    /// FrameIndex is read from Sections/{SectionName}/{FrameIndex}.png.
     /// </summary>
     private Image<Rgb24> GetImage() {
         if (_proj.ProjectLocation == null)
             return new Image<Rgb24>(1280, 720);
-        using (var f = _proj.ProjectLocation.Open($"Sections/{_proj.SectionName}/{this.i}.png", FileMode.Open,
+        using (var f = _proj.ProjectLocation.Open($"Sections/{_proj.SectionName}/{this.FrameIndex}.png", FileMode.Open,
             FileAccess.Read, FileShare.Read)) {
             return SixLabors.ImageSharp.Image.Load<Rgb24>(f);
         }
@@ -418,11 +419,12 @@ class ExportForm : Form, IEnumerator<Image<Rgb24>>, IEnumerable<Image<Rgb24>> {
     public IEnumerator<Image<Rgb24>> GetEnumerator() => this;
 
     /// <summary>
-    /// This makes i go 0, 1, … up to count - 1. When FrameCount is 0, nothing is produced.
+    /// This makes FrameIndex go 0, 1, … up to count - 1. When FrameCount is 0, nothing is
+    /// produced.
     /// </summary>
-    public bool MoveNext() => ++i < count;
+    public bool MoveNext() => ++FrameIndex < count;
 
-    public void Reset() => i = -1;
+    public void Reset() => FrameIndex = -1;
 
     /// <summary>
     /// An exporter's foreach disposes the form as its enumerator before Export's using does, and a
@@ -595,18 +597,18 @@ public class ExtensionLoader {
             File.Move(Api.GetInternalFile("ExtensionBinaries", info.name, "extension.dll"),
                 Api.GetInternalFile("ExtensionBinaries", info.name, info.name + ".dll"));
             if (add) {
-                var f = Api.GetInternalFile("ExtensionBinaries", info.name);
-                var dirname = Path.GetFileName(f);
-                var asm = Assembly.LoadFrom(Path.Combine(f, dirname + ".dll"));
+                var folder = Api.GetInternalFile("ExtensionBinaries", info.name);
+                var dirname = Path.GetFileName(folder);
+                var asm = Assembly.LoadFrom(Path.Combine(folder, dirname + ".dll"));
                 foreach (var type in asm.GetExportedTypes()) {
                     if (type.IsAssignableTo(typeof(TimelapseExtension)) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null) {
-                        if (Activator.CreateInstance(type) is TimelapseExtension createInstance) {
+                        if (Activator.CreateInstance(type) is TimelapseExtension extension) {
                             if (_data != null && _data.Instance != null) {
                                 var instance = _data.Instance;
-                                createInstance.FileName = dirname;
-                                createInstance.Instance = instance;
-                                instance.Extensions.Add(createInstance);
-                                await createInstance._Create();
+                                extension.FileName = dirname;
+                                extension.Instance = instance;
+                                instance.Extensions.Add(extension);
+                                await extension._Create();
                                 instance.SetPriority();
                             }
                         }
@@ -646,19 +648,19 @@ public class ExtensionLoader {
     /// TimelapseExtension with a usable parameterless constructor becomes one add-on.
     /// </summary>
     public static IEnumerable<TimelapseExtension> GetTimelapseExtensions() {
-        var f = Api.GetInternalFile("ExtensionBinaries");
-        if (!Directory.Exists(f))
+        var folder = Api.GetInternalFile("ExtensionBinaries");
+        if (!Directory.Exists(folder))
             yield break;
-        foreach (var dir in Directory.GetDirectories(f)) {
+        foreach (var dir in Directory.GetDirectories(folder)) {
             var dirname = Path.GetFileName(dir);
             var currentPath = Path.Combine(dir, dirname + ".dll");
             if (File.Exists(currentPath)) {
                 var asm = Assembly.LoadFrom(currentPath);
                 foreach (var type in asm.GetExportedTypes()) {
                     if (type.IsAssignableTo(typeof(TimelapseExtension)) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null) {
-                        if (Activator.CreateInstance(type) is TimelapseExtension createInstance) {
-                            createInstance.FileName = dirname;
-                            yield return createInstance;
+                        if (Activator.CreateInstance(type) is TimelapseExtension extension) {
+                            extension.FileName = dirname;
+                            yield return extension;
                         }
                     }
                 }

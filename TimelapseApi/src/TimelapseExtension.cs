@@ -26,7 +26,7 @@ namespace TimelapseApi {
         /// Owner used for built-in registrations. Its empty Guid matches no installed add-on in the
         /// deny lists.
         /// </summary>
-        private class Nill : TimelapseExtension {
+        private class NullExtension : TimelapseExtension {
             public override string Name => "Timelapse";
 
             public override Guid Id => Guid.Empty;
@@ -37,7 +37,7 @@ namespace TimelapseApi {
         /// </summary>
         public static TimelapseExtension Null => _null;
 
-        private static Nill _null = new Nill();
+        private static NullExtension _null = new NullExtension();
 
         /// <summary>
         /// Internal file name.

@@ -28,7 +28,7 @@ namespace TimelapseApi
         { 
             get
             {
-                SetCFName();
+                UpdateFrameCounter();
                 return _cframe++;
             }
         }
@@ -40,7 +40,7 @@ namespace TimelapseApi
         {
             get 
             {
-                SetCFName();
+                UpdateFrameCounter();
                 return _cframe; 
             }
         }
@@ -83,7 +83,7 @@ namespace TimelapseApi
         /// Reloads the counter only when the section changes, creating the folder if needed and
         /// resuming from its PNG count, e.g. 5 files means the next frame is 5.
         /// </summary>
-        private void SetCFName()
+        private void UpdateFrameCounter()
         {
             if(ProjectLocation == null)
             {

@@ -113,12 +113,12 @@ namespace TimelapseApi
             StackLayout stk = new StackLayout();
             stk.Orientation = Orientation.Horizontal;
             stk.Items.Add(enableWebserver);
-            NumericStepper stk2 = new NumericStepper();
+            NumericStepper portStepper = new NumericStepper();
             // The range matches ushort, so the cast on save cannot overflow.
-            stk2.MinValue = 0;
-            stk2.MaxValue = 65535;
-            stk2.Value = api.Model.timelapsePort;
-            stk.Items.Add(stk2);
+            portStepper.MinValue = 0;
+            portStepper.MaxValue = ushort.MaxValue;
+            portStepper.Value = api.Model.timelapsePort;
+            stk.Items.Add(portStepper);
             content.AddRow(stk);
             content.AddRow(installExtensionsButton);
             content.AddRow(addEnabledOnInstallBox);
@@ -142,7 +142,7 @@ namespace TimelapseApi
                 api.Model.deniedBlockExtensions.Clear();
                 api.Model.deniedOverlayExtensions.Clear();
                 api.Model.enableWebServer = enableWebserver.Checked ?? false;
-                api.Model.timelapsePort = (ushort)stk2.Value;
+                api.Model.timelapsePort = (ushort)portStepper.Value;
                 api.Model.addExtensionOnInstall = addEnabledOnInstallBox.Checked ?? false;
                 api.Model.useCustomFilePickerForNativeFS = useCustomFilePickerForNativeFS.Checked ?? false;
                 foreach (var i in coll.Items)

@@ -29,10 +29,10 @@ namespace TimelapseApi {
             {
                 Stream s = null;
 
-                s = assembly.GetManifestResourceStream($"TimelapseApi.Assets.directory.png");
+                s = assembly.GetManifestResourceStream("TimelapseApi.Assets.directory.png");
                 if (s != null) iconlist[0] = s;
 
-                s = assembly.GetManifestResourceStream($"TimelapseApi.Assets.file.png");
+                s = assembly.GetManifestResourceStream("TimelapseApi.Assets.file.png");
                 if (s != null) iconlist[1] = s;
 
 
@@ -294,13 +294,13 @@ namespace TimelapseApi {
                 }
                 foreach (var file in FileSystem.GetFiles(Directory, "*"))
                 {
-                    var Ext = Path.GetExtension(file);
+                    var extension = Path.GetExtension(file);
                     bool allowed = true;
                     if(allowedExts.Count > 0)
                     {
                         // Path.GetExtension includes the dot, as in ".png". The match is exact and
                         // case-sensitive, so filter extensions must be written the same way.
-                        allowed = allowedExts.Contains(Ext);
+                        allowed = allowedExts.Contains(extension);
                     }
                     if(allowed)Files.Add(new OpenFile(imgs[1], file, TimelapseFileSystem.CombinePath(Directory, file), true));
                 }
@@ -485,12 +485,12 @@ namespace TimelapseApi {
                     return base.ShowSaveDialog(parent, filters, startDir);
                 }
             }
-            using (var openFileDialog = new Eto.Forms.SaveFileDialog())
+            using (var saveFileDialog = new Eto.Forms.SaveFileDialog())
             {
-                if (!string.IsNullOrWhiteSpace(startDir)) openFileDialog.Directory = new Uri(startDir);
-                foreach (var vf in filters) openFileDialog.Filters.Add(vf);
+                if (!string.IsNullOrWhiteSpace(startDir)) saveFileDialog.Directory = new Uri(startDir);
+                foreach (var vf in filters) saveFileDialog.Filters.Add(vf);
                 // A cancel gives null.
-                return (openFileDialog.ShowDialog(parent) == Eto.Forms.DialogResult.Ok) ? openFileDialog.FileName : null;
+                return (saveFileDialog.ShowDialog(parent) == Eto.Forms.DialogResult.Ok) ? saveFileDialog.FileName : null;
             }
 
         }
