@@ -21,7 +21,7 @@ public class MainForm : Form
     public GuiData Gui { get; set; }
     public Api Instance { get; set; }
     private CaptureDevice captureDevice;
-    private PictureBox d;
+    private PictureBox pictureBox;
     private CheckCommand record;
     private CheckCommand oneX;
     /// <summary>
@@ -54,8 +54,8 @@ public class MainForm : Form
         // File System menu.
         this.Gui.CurrentFSIndex = 0;
         this.Gui.Set().Wait();
-        d = new PictureBox();
-        this.Content = d;
+        pictureBox = new PictureBox();
+        this.Content = pictureBox;
         this.SizeChanged += MainForm_SizeChanged;
     }
     /// <summary>
@@ -89,7 +89,7 @@ public class MainForm : Form
 
         };
 
-        var mnuNetwork = new Command(async (sender, e) =>
+        var mnuShare = new Command(async (sender, e) =>
         {
             using var x = new ExportWindow(this, this.Instance, this.Gui, true);
             await x.ShowModalAsync(this);
@@ -101,15 +101,15 @@ public class MainForm : Form
 
         // The project is detached from the Api while its settings dialog is open, then saved and
         // attached again, so the Api sees the edited settings as a fresh project assignment.
-        var mnuService = new Command(async (sender, e) => {
-            var tmp = this.Instance.Project;
-            if (tmp is not null)
+        var mnuProjectSettings = new Command(async (sender, e) => {
+            var project = this.Instance.Project;
+            if (project is not null)
             {
                 this.Instance.Project = null;
-                using var settings = new TimelapseProjectSettings(tmp);
+                using var settings = new TimelapseProjectSettings(project);
                 await settings.ShowModalAsync(this);
-                tmp.Save();
-                this.Instance.Project = tmp;
+                project.Save();
+                this.Instance.Project = project;
             }
         })
         {
@@ -186,7 +186,7 @@ public class MainForm : Form
 
 
 
-        var mnuTargetSelect = new ButtonMenuItem() { Text = "File System" };
+        var mnuFileSystem = new ButtonMenuItem() { Text = "File System" };
         if (Gui.FileSystems is not null)
         {
             int index = 0;
@@ -207,7 +207,7 @@ public class MainForm : Form
                         Gui.FSChanged();
                     }
                 };
-                mnuTargetSelect.Items.Add(mi);
+                mnuFileSystem.Items.Add(mi);
             }
         }
 
@@ -242,12 +242,12 @@ public class MainForm : Form
             }
             foreach (var item in dict)
             {
-                var ori = new ButtonMenuItem() { Text = item.Key.Name };
+                var extensionItem = new ButtonMenuItem() { Text = item.Key.Name };
                 foreach (var item2 in item.Value)
                 {
-                    ori.Items.Add(item2);
+                    extensionItem.Items.Add(item2);
                 }
-                mnuExtension.Items.Add(ori);
+                mnuExtension.Items.Add(extensionItem);
             }
         }
 
@@ -257,9 +257,9 @@ public class MainForm : Form
         this.ToolBar.Items.Add(new ButtonToolItem(mnuNew));
         this.ToolBar.Items.Add(new SeparatorToolItem());
         this.ToolBar.Items.Add(new ButtonToolItem(mnuExport));
-        this.ToolBar.Items.Add(new ButtonToolItem(mnuNetwork));
+        this.ToolBar.Items.Add(new ButtonToolItem(mnuShare));
         this.ToolBar.Items.Add(new SeparatorToolItem());
-        this.ToolBar.Items.Add(new ButtonToolItem(mnuService));
+        this.ToolBar.Items.Add(new ButtonToolItem(mnuProjectSettings));
         this.ToolBar.Items.Add(new CheckToolItem(record));
         this.ToolBar.Items.Add(new CheckToolItem(oneX));
         // create menu
@@ -272,7 +272,7 @@ public class MainForm : Form
                 new ButtonMenuItem( mnuNew ),
                 new SeparatorMenuItem(),
                 new ButtonMenuItem( mnuExport ),
-                new ButtonMenuItem( mnuNetwork ),
+                new ButtonMenuItem( mnuShare ),
             },
             Items =
             {
@@ -283,7 +283,7 @@ public class MainForm : Form
                     {
                         new CheckMenuItem(record),
                         new CheckMenuItem(oneX),
-                        new ButtonMenuItem(mnuService
+                        new ButtonMenuItem(mnuProjectSettings
                         )
                     },
                 },
@@ -292,7 +292,7 @@ public class MainForm : Form
                     Text = "&Options",
                     Items =
                     {
-                        mnuTargetSelect,
+                        mnuFileSystem,
                         mnuExtension,
                     }
                 },
@@ -309,8 +309,8 @@ public class MainForm : Form
     {
         this.synchContext?.Post(_ =>
         {
-            d.Image = e.Image;
-            d.Image.Dispose();
+            pictureBox.Image = e.Image;
+            pictureBox.Image.Dispose();
         }, null);
     }
     /// <summary>
@@ -398,8 +398,8 @@ public class MainForm : Form
 
         using (var stream = image.AsStream())
         {
-            Image<Rgb24> albumArt = SixLabors.ImageSharp.Image.Load<Rgb24>(stream);
-            await FrameChanged(albumArt);
+            Image<Rgb24> frame = SixLabors.ImageSharp.Image.Load<Rgb24>(stream);
+            await FrameChanged(frame);
             bufferScope.ReleaseNow();
         }
     }
@@ -409,22 +409,22 @@ public class MainForm : Form
         await x.ShowModalAsync(this);
     }
 
-    private async void mnuNetwork_Executed(object? sender, EventArgs e)
+    private async void mnuShare_Executed(object? sender, EventArgs e)
     {
         using var x = new ExportWindow(this, this.Instance, this.Gui, true);
         await x.ShowModalAsync(this);
     }
 
-    private async void mnuService_Executed(object? sender, EventArgs e)
+    private async void mnuProjectSettings_Executed(object? sender, EventArgs e)
     {
-        var tmp = this.Instance.Project;
-        if (tmp is not null)
+        var project = this.Instance.Project;
+        if (project is not null)
         {
             this.Instance.Project = null;
-            using var settings = new TimelapseProjectSettings(tmp);
+            using var settings = new TimelapseProjectSettings(project);
             await settings.ShowModalAsync(this);
-            tmp.Save();
-            this.Instance.Project = tmp;
+            project.Save();
+            this.Instance.Project = project;
         }
     }
 
@@ -544,7 +544,7 @@ public class MainForm : Form
     /// </summary>
     private void MainForm_SizeChanged(object? sender, EventArgs e)
     {
-        d.Height = this.ClientSize.Height - d.Location.Y;
-        d.Width = this.ClientSize.Width - d.Location.X;
+        pictureBox.Height = this.ClientSize.Height - pictureBox.Location.Y;
+        pictureBox.Width = this.ClientSize.Width - pictureBox.Location.X;
     }
 }

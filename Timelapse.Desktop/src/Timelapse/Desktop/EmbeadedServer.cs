@@ -7,14 +7,14 @@ namespace Timelapse.Desktop
 {
     /// <summary>
     /// Serves files embedded in this assembly, mapping the URL path to a resource name under
-    /// extname.
+    /// resourcePrefix.
     /// </summary>
     public class EmbeadedServer : Server
     {
-        private string extname;
-        public EmbeadedServer(string extname)
+        private string resourcePrefix;
+        public EmbeadedServer(string resourcePrefix)
         {
-            this.extname = extname;
+            this.resourcePrefix = resourcePrefix;
         }
 
         public override async Task GetAsync(ServerContext ctx)
@@ -22,9 +22,9 @@ namespace Timelapse.Desktop
             var assm = Assembly.GetExecutingAssembly();
             if (assm != null)
             {
-                // Slashes become dots to match resource naming, e.g. extname "App" and path
-                // "/css/a.css" give "App.css.a.css".
-                var resname = extname + ctx.UrlPath.Replace('/', '.');
+                // Slashes become dots to match resource naming, e.g. resourcePrefix "App" and
+                // path "/css/a.css" give "App.css.a.css".
+                var resname = resourcePrefix + ctx.UrlPath.Replace('/', '.');
                 Stream? manifestResourceStream = assm.GetManifestResourceStream(resname);
 
                 if (manifestResourceStream != null)

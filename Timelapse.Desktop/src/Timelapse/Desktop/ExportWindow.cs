@@ -58,9 +58,9 @@ namespace Timelapse.Desktop
             // disabled.
             if (guiData.Export != null)
             {
-                foreach (var g in guiData.Export)
+                foreach (var exporter in guiData.Export)
                 {
-                    exports.Add(new Export(g.text));
+                    exports.Add(new Export(exporter.text));
                 }
                 
                 
@@ -80,10 +80,9 @@ namespace Timelapse.Desktop
                             shares.Clear();
                             if (guiData.Share != null)
                             {
-                                foreach (var valueTuple in guiData.Share)
+                                foreach (var target in guiData.Share)
                                 {
-                                    var add = new Share(valueTuple.text, valueTuple.show);
-                                    shares.Add(add);
+                                    shares.Add(new Share(target.text, target.show));
                                 }
                             }
 
@@ -104,8 +103,7 @@ namespace Timelapse.Desktop
                 // Enables accept only once a share target is picked and the list is not empty.
                 shareDD.SelectedIndexChanged += delegate
                 {
-                    var idx = shareDD.SelectedIndex;
-                    acceptBtn.Enabled = idx > -1 && shares.Count > 0 ;
+                    acceptBtn.Enabled = shareDD.SelectedIndex > -1 && shares.Count > 0 ;
                     
                 };
                 acceptBtn.Click += async (_, _) =>
@@ -118,12 +116,12 @@ namespace Timelapse.Desktop
                         // the one used.
                         dlg = shares[shareDD.SelectedIndex].ShowDialog;
                     }
-                    var fl = await instance.Export(main, idx);
+                    var file = await instance.Export(main, idx);
                     // Sharing is skipped when the export returns a null, blank or missing file
                     // path.
-                    if (share && dlg != null && !string.IsNullOrWhiteSpace(fl) && File.Exists(fl))
+                    if (share && dlg != null && !string.IsNullOrWhiteSpace(file) && File.Exists(file))
                     {
-                        await dlg(main, fl);
+                        await dlg(main, file);
                     }
                 };
             }
@@ -163,7 +161,7 @@ namespace Timelapse.Desktop
             }
             public override string ToString()
             {
-                return Text.ToString();
+                return Text;
             }
         }
     }

@@ -87,13 +87,13 @@ namespace Timelapse.Desktop
                 if (img is not null)
                 {
                     // Scales a clone so the full-size original stays available for later resizes.
-                    using (var em = img.Clone())
+                    using (var scaled = img.Clone())
                     {
                         // Before layout the size can be zero or less; 640x480 is used then, so
                         // Resize never gets a non-positive size.
-                        em.Mutate(v => v.Resize(Width <= 0 ? 640 : Width, Height <= 0 ? 480 : Height));
+                        scaled.Mutate(v => v.Resize(Width <= 0 ? 640 : Width, Height <= 0 ? 480 : Height));
                         MemoryStream stream = new MemoryStream();
-                        em.SaveAsBmp(stream);
+                        scaled.SaveAsBmp(stream);
                         stream.Position = 0;
                         SetImage(stream);
                         
@@ -110,11 +110,11 @@ namespace Timelapse.Desktop
                 {
                     if (img is not null)
                     {
-                        using (var em = img.Clone())
+                        using (var scaled = img.Clone())
                         {
-                            em.Mutate(v => v.Resize(Width <= 0 ? 640 : Width, Height <= 0 ? 480 : Height));
+                            scaled.Mutate(v => v.Resize(Width <= 0 ? 640 : Width, Height <= 0 ? 480 : Height));
                             MemoryStream stream = new MemoryStream();
-                            em.SaveAsBmp(stream);
+                            scaled.SaveAsBmp(stream);
                             stream.Position = 0;
                             SetImage(stream);
                             

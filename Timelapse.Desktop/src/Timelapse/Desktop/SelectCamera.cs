@@ -23,9 +23,9 @@ namespace Timelapse.Desktop
 
             CaptureDevices captureDevices = new CaptureDevices();
 
-            List<CameraObject> cobj = new List<CameraObject>();
+            List<CameraObject> cameras = new List<CameraObject>();
 
-            ObservableCollection<CharacteristicsObject> chrobj = new ObservableCollection<CharacteristicsObject>();
+            ObservableCollection<CharacteristicsObject> formats = new ObservableCollection<CharacteristicsObject>();
 
             foreach (var desc in captureDevices.EnumerateDescriptors())
             {
@@ -33,13 +33,13 @@ namespace Timelapse.Desktop
                 // one format to pick.
                 if (desc.Characteristics.Length > 0)
                 {
-                    cobj.Add(new CameraObject(desc));
+                    cameras.Add(new CameraObject(desc));
                 }
             }
 
-            cameraSelector.DataStore = cobj;
+            cameraSelector.DataStore = cameras;
 
-            characteristicsSelector.DataStore = chrobj;
+            characteristicsSelector.DataStore = formats;
             characteristicsSelector.Enabled = false;
             characteristicsSelector.SelectedIndexChanged += (_, _) =>
             {
@@ -53,10 +53,10 @@ namespace Timelapse.Desktop
                     characteristicsSelector.Enabled = true;
                     // The format list is rebuilt for the newly chosen camera; accept stays enabled
                     // only if a format is still selected.
-                    chrobj.Clear();
-                    foreach (var item in cobj[cameraSelector.SelectedIndex].Descriptor.Characteristics)
+                    formats.Clear();
+                    foreach (var item in cameras[cameraSelector.SelectedIndex].Descriptor.Characteristics)
                     {
-                        chrobj.Add(new CharacteristicsObject(item));
+                        formats.Add(new CharacteristicsObject(item));
                     }
                 }
             };
@@ -65,12 +65,12 @@ namespace Timelapse.Desktop
             bool close = false;
             accept.Click += (_, _) =>
             {
-                var cmrid = cameraSelector.SelectedIndex;
-                var ids = characteristicsSelector.SelectedIndex;
+                var cameraIndex = cameraSelector.SelectedIndex;
+                var formatIndex = characteristicsSelector.SelectedIndex;
                 // Both lists must have a selection before a camera object is built.
-                if (cmrid > -1 && cobj.Count > 0 && ids > -1 && chrobj.Count > 0)
+                if (cameraIndex > -1 && cameras.Count > 0 && formatIndex > -1 && formats.Count > 0)
                 {
-                    Result = new TimelapseCamera(cobj[cmrid].Descriptor, chrobj[ids].Characteristics);
+                    Result = new TimelapseCamera(cameras[cameraIndex].Descriptor, formats[formatIndex].Characteristics);
                     close = true;
                     this.Close();
                 }
