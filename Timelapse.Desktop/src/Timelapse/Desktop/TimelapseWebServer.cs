@@ -28,7 +28,7 @@ namespace Timelapse.Desktop
             {
                 return;
             }
-            new HttpServerListener(this.form.Instance.Model.timelapsePort, new proxsvr(this)).Listen();
+            new HttpServerListener(this.form.Instance.Model.timelapsePort, new ProxyServer(this)).Listen();
         }
 
         public override async Task GetAsync(ServerContext ctx)

@@ -5,10 +5,10 @@ namespace Timelapse.Desktop
     /// <summary>
     /// Forwards every request to the wrapped server, then disposes the connection.
     /// </summary>
-    public class proxsvr : IServer
+    public class ProxyServer : IServer
     {
         IServer dest;
-        public proxsvr(IServer svr)
+        public ProxyServer(IServer svr)
         {
             dest = svr;
         }
